@@ -227,7 +227,7 @@ namespace VelvoNo.Stadiums
                 {
                     // Leave runs only while something is still left over, so staying off costs
                     // only the checks and scene.Tick.
-                    if (club != -1 || card != null || scene.State != StadiumScene.Stage.Off)
+                    if (club != -1 || card != null || scene.State != StadiumScene.Stage.Empty)
                     {
                         Leave();
                     }
@@ -816,6 +816,28 @@ namespace VelvoNo.Stadiums
             card.style.borderBottomRightRadius = tile.resolvedStyle.borderBottomRightRadius;
         }
 
+        // While there is no stadium, the short warning goes in red beside the skin's Stadium
+        // title, whose photo is left showing.
+        private void ShowAsfWarning(VisualElement tile)
+        {
+            if (noStadium == null)
+            {
+                asfWarning?.RemoveFromHierarchy();
+                return;
+            }
+            asfWarning ??= new Label { pickingMode = PickingMode.Ignore };
+            asfWarning.text = noStadium;
+            asfWarning.style.color = WarningRed;
+            asfWarning.style.fontSize = 11;
+            var beside = asfTitle?.hierarchy.parent ?? tile;
+            if (asfWarning.hierarchy.parent?.Pointer != beside.Pointer)
+            {
+                asfWarning.RemoveFromHierarchy();
+                beside.hierarchy.Insert(asfTitle != null ? beside.hierarchy.IndexOf(asfTitle) + 1 : beside.hierarchy.childCount,
+                    asfWarning);
+            }
+        }
+
         // No stadium photo on this screen: the card and its warning are hidden.
         private void HideOffTile()
         {
@@ -907,6 +929,19 @@ namespace VelvoNo.Stadiums
             cardInsideTile = false;
             asfTile = null;
             asfWarning?.RemoveFromHierarchy();
+        }
+
+        // Beside the header the card is a child of the document root, since FollowHeader places
+        // it in the root's coordinates.
+        private void EnsureCardIn(VisualElement header)
+        {
+            card ??= CreateCard();
+            if (card.hierarchy.parent?.Pointer == root.Pointer)
+            {
+                return;
+            }
+            card.RemoveFromHierarchy();
+            root.hierarchy.Add(card);
         }
 
         // The card sits in the side panel, between its own content and the right side,

@@ -16,6 +16,29 @@ internal static partial class NativeBindings
         : methods[field] = (nint)(typeof(Bindings).GetField(field, BindingFlags.Static | BindingFlags.NonPublic)
             ?? throw new MissingFieldException(nameof(Bindings), field)).GetValue(null)!;
 
+    /// <summary>Calls the native Bind behind the field on bindings, with its arguments as IL2CPP
+    /// passes them: a pointer to the root key (when there is one), a pointer to the path's span and
+    /// the callback's object; the new binding's Key comes back boxed.</summary>
+    private static unsafe ulong Invoke(string field, Bindings bindings, ulong? root, string path, IntPtr callback)
+    {
+        var key = root ?? 0;
+        fixed (char* chars = path)
+        {
+            // A ReadOnlySpan<char> is the address of its first character and its length.
+            var span = stackalloc IntPtr[] { (IntPtr)chars, path.Length };
+            var arguments = stackalloc void*[3];
+            var count = 0;
+            if (root != null) arguments[count++] = &key;
+            arguments[count++] = span;
+            arguments[count] = (void*)callback;
+            var exception = IntPtr.Zero;
+            var result = IL2CPP.il2cpp_runtime_invoke(Method(field), IL2CPP.Il2CppObjectBaseToPtrNotNull(bindings),
+                arguments, ref exception);
+            Il2CppException.RaiseExceptionIfNecessary(exception);
+            return *(ulong*)IL2CPP.il2cpp_object_unbox(result);
+        }
+    }
+
     /// <summary>Every callback handed to the game, held until the game lets go of it.</summary>
     private static readonly HashSet<Il2CppObjectBase> keepAlive = new(ReferenceEqualityComparer.Instance);
 

@@ -83,6 +83,24 @@ internal sealed class StadiumButton
         return group;
     }
 
+    /// <summary>Builds the icon once, attaches it to root right after the card, so that it is
+    /// drawn over it, and places it beside the anchor on every call.</summary>
+    public void Show(VisualElement root, VisualElement anchor, VisualElement card)
+    {
+        if (group == null)
+        {
+            Create(anchor);
+        }
+        if (group.hierarchy.parent?.Pointer != root.Pointer)
+        {
+            group.RemoveFromHierarchy();
+            root.hierarchy.Insert(card?.hierarchy.parent?.Pointer == root.Pointer
+                ? root.hierarchy.IndexOf(card) + 1
+                : root.hierarchy.childCount, group);
+        }
+        Follow(root, anchor);
+    }
+
     /// <summary>Keeps the icon level with the 3D control and just past its right edge.</summary>
     private void Follow(VisualElement root, VisualElement anchor)
     {

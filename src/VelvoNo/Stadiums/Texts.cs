@@ -321,7 +321,7 @@ internal static class Texts
     /// Maps a raw language name to a key of Sets without throwing on null or blank input, returning
     /// "en" when no needle matches.
     /// </summary>
-    private static string Pick(string? language)
+    internal static string Pick(string? language)
     {
         // Null, empty and whitespace-only names go straight to English without touching the table.
         if (string.IsNullOrWhiteSpace(language))
