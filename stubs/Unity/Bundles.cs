@@ -82,7 +82,7 @@ namespace UnityEngine
             var pitch = new Material(Shader.Find("Stadium/PitchLit")) { name = "grass" };
             pitch.SetTexture("_BaseMap", new Texture2D(4, 4) { name = "grass" });
             Group(root, "PITCH", new Vector3(105, 0.2f, 68), pitch);
-            Group(root, "STANDS", new Vector3(190, 30, 150), new Material(Shader.Find("Universal Render Pipeline/Lit")) { name = "stands" });
+            Group(root, "STANDS", new Vector3(150, 30, 100), new Material(Shader.Find("Universal Render Pipeline/Lit")) { name = "stands" });
             return new Object[]
             {
                 root,
