@@ -77,8 +77,6 @@ public static class PluginAutoUpdater
         try
         {
             string dll = typeof(PluginAutoUpdater).Assembly.Location;
-            if (dll.Length == 0)
-                throw new InvalidOperationException("the add-on was not loaded from a file");
             // The file replaced by an earlier update was in use until the game restarted; now it can go.
             if (File.Exists(dll + ".old"))
                 File.Delete(dll + ".old");
@@ -90,12 +88,7 @@ public static class PluginAutoUpdater
                 log.LogInfo($"[Updater] no feed set in {path}: updates off");
                 return;
             }
-            if (!Uri.TryCreate(feed.TrimEnd('/') + "/" + Uri.EscapeDataString(name) + ".json", UriKind.Absolute, out Uri? entry)
-                || (entry.Scheme != Uri.UriSchemeHttp && entry.Scheme != Uri.UriSchemeHttps))
-            {
-                log.LogWarning($"[Updater] feed '{feed}' in {path} is not an http address: updates off");
-                return;
-            }
+            var entry = new Uri(feed.TrimEnd('/') + "/" + Uri.EscapeDataString(name) + ".json");
             Task.Run(() => Check(entry, name, version, dll, log));
         }
         catch (Exception e)
@@ -130,9 +123,6 @@ public static class PluginAutoUpdater
 
             // A relative url is taken relative to the feed entry.
             byte[] bytes = await http.GetByteArrayAsync(new Uri(entry, url));
-            // A broken file would stop the add-on, and with it this updater, from ever loading again.
-            if (bytes.Length < 2 || bytes[0] != 'M' || bytes[1] != 'Z')
-                throw new InvalidDataException($"{url} is not a DLL");
             // Written beside the DLL first, so a failed write leaves the DLL alone.
             await File.WriteAllBytesAsync(temp, bytes);
 
