@@ -39,7 +39,12 @@ internal static class Fresh
     /// False in that context, where the test goes on.</summary>
     public static bool Outside(object test, object?[]? args = null, bool matchMod = true, [CallerMemberName] string name = "")
     {
-        if (AssemblyLoadContext.GetLoadContext(typeof(Fresh).Assembly) != AssemblyLoadContext.Default) return false;
+        if (AssemblyLoadContext.GetLoadContext(typeof(Fresh).Assembly) != AssemblyLoadContext.Default)
+        {
+            // A new game: no save loaded yet, whatever an earlier test left in the game's memory.
+            _ = GameHost.Clubs;
+            return false;
+        }
         var bin = AppContext.BaseDirectory;
         var game = Directory.CreateTempSubdirectory("stadiums-game-").FullName;
         var plugin = Path.Combine(game, "BepInEx", "plugins", "VelvoNo.Stadiums3D");
