@@ -24,6 +24,7 @@ public class UpdaterTests
     {
         if (Fresh.Outside(this)) return;
         var old = File.ReadAllBytes(Dll);
+        // Still a loadable DLL with bytes of its own: the updater refuses files that are no DLL.
         byte[] served = [.. old, .. "new build"u8];
         using var feed = new Feed("1.2.0", served);
         UseFeed($"feed = {feed.Address}");
@@ -64,7 +65,7 @@ public class UpdaterTests
         Unchanged(old);
     }
 
-    private static void UseFeed(string line) =>
+    internal static void UseFeed(string line) =>
         File.WriteAllText(Path.Combine(Fresh.ConfigDir, "VelvoNo.Updater.cfg"), $"# where updates come from\n{line}\n");
 
     private static void Unchanged(byte[] old)
@@ -75,7 +76,7 @@ public class UpdaterTests
     }
 
     // Serves VelvoNo.Stadiums3D.json offering the given version, and the DLL it points to.
-    private sealed class Feed : IDisposable
+    internal sealed class Feed : IDisposable
     {
         private readonly HttpListener listener = new();
         public readonly string Address;
