@@ -24,7 +24,6 @@ public class UpdaterTests
     {
         if (Fresh.Outside(this)) return;
         var old = File.ReadAllBytes(Dll);
-        // Still a loadable DLL with bytes of its own: the updater refuses files that are no DLL.
         byte[] served = [.. old, .. "new build"u8];
         using var feed = new Feed("1.2.0", served);
         UseFeed($"feed = {feed.Address}");
