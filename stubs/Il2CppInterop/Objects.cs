@@ -7,7 +7,6 @@ using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 
 [assembly: InternalsVisibleTo("UnityEngine")]
-[assembly: InternalsVisibleTo("Game")]
 
 namespace Il2CppInterop.Runtime.InteropTypes
 {
