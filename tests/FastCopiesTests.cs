@@ -59,7 +59,7 @@ public class FastCopiesTests
 
         // Twelve session copies: the ten used last are kept.
         for (int i = 0; i < 12; i++) FastBundles.Want(Source($"s{i}.bundle"));
-        Assert.True(Fresh.Until(() => Fresh.Log.Contains("'s0.bundle' ready")), Fresh.Log);
+        Assert.True(Fresh.Until(() => Enumerable.Range(0, 12).All(i => Fresh.Log.Contains($"'s{i}.bundle' ready"))), Fresh.Log);
         Assert.Equal(10, Directory.GetFiles(Path.Combine(Fresh.PluginDir, "cache", "sessao"), "*.bundle").Length);
 
         // A fresh session copy moves to the league folder when the league wants it.
