@@ -28,11 +28,13 @@ internal static class Fresh
 
     public static string GameDir = "", PluginDir = "", ConfigDir = "";
     private static StringWriter log = new();
+    // The console's writer around log: it takes its own lock for every write.
+    private static TextWriter console = log;
 
     /// <summary>The add-on's log so far.</summary>
     public static string Log
     {
-        get { lock (log) return log.ToString(); }
+        get { lock (console) return log.ToString(); }
     }
 
     /// <summary>True where the test was called: it has run again, in a context of its own.
@@ -60,9 +62,11 @@ internal static class Fresh
         fresh.GetField(nameof(GameDir))!.SetValue(null, game);
         fresh.GetField(nameof(PluginDir))!.SetValue(null, plugin);
         fresh.GetField(nameof(ConfigDir))!.SetValue(null, Path.Combine(game, "BepInEx", "config"));
+        var synchronized = TextWriter.Synchronized(writer);
         fresh.GetField(nameof(log), BindingFlags.Static | BindingFlags.NonPublic)!.SetValue(null, writer);
-        var console = Console.Out;
-        Console.SetOut(TextWriter.Synchronized(writer));
+        fresh.GetField(nameof(console), BindingFlags.Static | BindingFlags.NonPublic)!.SetValue(null, synchronized);
+        var standard = Console.Out;
+        Console.SetOut(synchronized);
         try
         {
             var type = tests.GetType(test.GetType().FullName!)!;
@@ -74,7 +78,7 @@ internal static class Fresh
         }
         finally
         {
-            Console.SetOut(console);
+            Console.SetOut(standard);
             try { Directory.Delete(game, true); } catch (IOException) { }
         }
         return true;
