@@ -59,11 +59,13 @@ public class FastCopiesTests
 
         // Twelve session copies: the ten used last are kept.
         for (int i = 0; i < 12; i++) FastBundles.Want(Source($"s{i}.bundle"));
+        var session = Path.Combine(Fresh.PluginDir, "cache", "sessao");
         Assert.True(Fresh.Until(() => Enumerable.Range(0, 12).All(i => Fresh.Log.Contains($"'s{i}.bundle' ready"))), Fresh.Log);
-        Assert.Equal(10, Directory.GetFiles(Path.Combine(Fresh.PluginDir, "cache", "sessao"), "*.bundle").Length);
+        // The last copy is trimmed away just after its line in the log.
+        Assert.True(Fresh.Until(() => Directory.GetFiles(session, "*.bundle").Length == 10), Fresh.Log);
 
         // A fresh session copy moves to the league folder when the league wants it.
-        var last = Directory.GetFiles(Path.Combine(Fresh.PluginDir, "cache", "sessao"), "*.bundle").First();
+        var last = Directory.GetFiles(session, "*.bundle").First();
         FastBundles.SetLeague(new[] { Path.Combine(Fresh.GameDir, Path.GetFileName(last)) });
         Assert.True(Fresh.Until(() => File.Exists(Copy("liga", Path.GetFileName(last) + ".txt"))), Fresh.Log);
         Assert.False(File.Exists(last));
