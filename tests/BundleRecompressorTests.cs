@@ -89,6 +89,23 @@ public class BundleRecompressorTests
         Assert.Contains("data error", error.Message);
     }
 
+    // The blocks info after the header or at the end, packed with LZMA or LZ4, with the padding
+    // of format 7 or without it in format 6: the copy holds the same entries and bytes.
+    [Theory]
+    [InlineData(6u, false, false)]
+    [InlineData(7u, true, true)]
+    public void RecompressorReadsEveryLayout(uint version, bool infoAtEnd, bool lz4Info)
+    {
+        if (Fresh.Outside(this, new object?[] { version, infoAtEnd, lz4Info })) return;
+        var source = Path.Combine(Fresh.GameDir, "layout.bundle");
+        File.WriteAllBytes(source, Bundles.Make(Data(), Nodes, version: version, infoAtEnd: infoAtEnd, lz4Info: lz4Info));
+        var made = Path.Combine(Fresh.GameDir, "made.bundle");
+        BundleRecompressor.Recompress(source, made, () => false);
+        var (nodes, bytes) = Bundles.Unpack(made);
+        Assert.Equal(Nodes.Select(n => n.Path), nodes.Select(n => n.Path));
+        Assert.Equal(Data(), bytes);
+    }
+
     [Fact]
     public void RecompressorStopsWhenCancelledAndRefusesOtherFiles()
     {
