@@ -32,7 +32,7 @@ public class AsfTests
         Fresh.Bundle(club.StadiumUid);
         var screen = Show(club);
 
-        Assert.True(Fresh.Until(() => CardTests.Card(screen) is { } c && Fresh.All(c).OfType<Label>().First().text == ""), Fresh.Log);
+        Assert.True(Fresh.Until(() => CardTests.Status(screen) == ""), Fresh.Log);
         var card = CardTests.Card(screen)!;
         Assert.Same(card, screen.Photo.hierarchy.ElementAt(0));
         Assert.Equal(screen.Photo.worldBound, card.worldBound);

@@ -20,7 +20,7 @@ public class CardTests
         Fresh.All(screen.Document.rootVisualElement).FirstOrDefault(e => e.name == "actionlink-stadium-card");
 
     // The status line in the middle of the card.
-    private static string? Status(ClubScreen screen) =>
+    internal static string? Status(ClubScreen screen) =>
         Card(screen) is { } card ? Fresh.All(card).OfType<Label>().First().text : null;
 
     [Fact]
@@ -32,7 +32,7 @@ public class CardTests
         Fresh.Load();
         var screen = GameHost.ShowClubScreen(club);
 
-        Assert.True(Fresh.Until(() => Card(screen) is { } card && Fresh.All(card).OfType<Label>().First().text == ""), Fresh.Log);
+        Assert.True(Fresh.Until(() => Status(screen) == ""), Fresh.Log);
         Assert.Contains($"club {club.Uid}: stadium {club.StadiumUid} (database) -> arena.bundle", Fresh.Log);
         var target = (RenderTexture)Fresh.All(Card(screen)!).First(e => e.resolvedStyle.backgroundImage.renderTexture != null)
             .resolvedStyle.backgroundImage.renderTexture!;

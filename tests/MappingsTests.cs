@@ -35,9 +35,6 @@ public class MappingsTests
         return bundle;
     }
 
-    private static string? Status(ClubScreen screen) =>
-        CardTests.Card(screen) is { } card ? Fresh.All(card).OfType<Label>().First().text : null;
-
     [Fact]
     public void RecordOfTheKitsHubIsOpenedOnTheCard()
     {
@@ -57,7 +54,7 @@ public class MappingsTests
         Fresh.Save();
         Fresh.Load();
         var screen = GameHost.ShowClubScreen(GameHost.Clubs[0]);
-        Assert.True(Fresh.Until(() => Status(screen) == "Stadium mod not found\n<size=11>Install pitchsmith's CustomStadium</size>"), Fresh.Log);
+        Assert.True(Fresh.Until(() => CardTests.Status(screen) == "Stadium mod not found\n<size=11>Install pitchsmith's CustomStadium</size>"), Fresh.Log);
 
         Fresh.Bundle(4999); // the mod is installed now, with a stadium for someone else
         foreach (var (club, text) in new[] {
@@ -67,7 +64,7 @@ public class MappingsTests
         {
             screen.Close();
             screen = GameHost.ShowClubScreen(club);
-            Assert.True(Fresh.Until(() => Status(screen) == text), Fresh.Log);
+            Assert.True(Fresh.Until(() => CardTests.Status(screen) == text), Fresh.Log);
         }
     }
 

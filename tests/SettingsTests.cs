@@ -39,7 +39,7 @@ public class SettingsTests
         Fresh.Bundle(club.StadiumUid);
         Fresh.Load();
         var screen = GameHost.ShowClubScreen(club);
-        Assert.True(Fresh.Until(() => CardTests.Card(screen) is { } c && Fresh.All(c).OfType<Label>().First().text == ""), Fresh.Log);
+        Assert.True(Fresh.Until(() => CardTests.Status(screen) == ""), Fresh.Log);
         Assert.Same(screen.Document.rootVisualElement, CardTests.Card(screen)!.hierarchy.parent);
         var text = File.ReadAllText(Cfg);
         Assert.Contains("\nskin = default\n", text);

@@ -32,7 +32,7 @@ public class ViewerTests
         Fresh.Bundle(club.StadiumUid);
         Fresh.Load();
         var screen = GameHost.ShowClubScreen(club);
-        Assert.True(Fresh.Until(() => CardTests.Card(screen) is { } c && Fresh.All(c).OfType<Label>().First().text == ""), Fresh.Log);
+        Assert.True(Fresh.Until(() => CardTests.Status(screen) == ""), Fresh.Log);
         Reopen(screen);
         return screen;
     }
