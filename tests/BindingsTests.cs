@@ -6,7 +6,6 @@
 using System.Linq;
 using FM.Game;
 using FM.UI;
-using Il2CppInterop.Runtime;
 using SI.Bindable;
 using SI.Core;
 using UnityEngine;
@@ -26,8 +25,7 @@ public class BindingsTests
         Fresh.Load();
         GameHost.ShowClubScreen(visitor);
 
-        Assert.True(Fresh.Until(() => Object.FindObjectsByType(Il2CppType.Of<AssetBundle>(), FindObjectsSortMode.None)
-            .Any(b => b.name == "arena.bundle")), Fresh.Log);
+        Assert.True(Fresh.Until(() => Fresh.Loaded("arena.bundle")), Fresh.Log);
         Assert.Contains("club 4242: stadium 7000 'Far Ground'", Fresh.Log);
         Assert.Contains("club 4242: stadium index 7000 'Far Ground' -> arena.bundle", Fresh.Log);
     }

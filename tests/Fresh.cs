@@ -148,6 +148,13 @@ internal static class Fresh
         return path;
     }
 
+    /// <summary>The engine's live objects of a type.</summary>
+    public static T[] Live<T>() where T : UnityEngine.Object =>
+        UnityEngine.Object.FindObjectsByType(Il2CppInterop.Runtime.Il2CppType.Of<T>(), FindObjectsSortMode.None).OfType<T>().ToArray();
+
+    /// <summary>Whether a bundle of that name is open.</summary>
+    public static bool Loaded(string name) => Live<AssetBundle>().Any(b => b.name == name);
+
     /// <summary>The element and all below it, parents first.</summary>
     public static IEnumerable<VisualElement> All(VisualElement e) =>
         Enumerable.Range(0, e.hierarchy.childCount).SelectMany(i => All(e.hierarchy.ElementAt(i))).Prepend(e);

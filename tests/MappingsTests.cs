@@ -7,9 +7,7 @@
 using System.IO;
 using System.Linq;
 using FM.Game;
-using Il2CppInterop.Runtime;
 using UnityEngine;
-using UnityEngine.UIElements;
 using Xunit;
 
 namespace VelvoNo.Stadiums.Tests;
@@ -43,8 +41,7 @@ public class MappingsTests
         Record("hub-arena", "\"stadiumIds\": [4999, 5000]");
         Fresh.Load();
         GameHost.ShowClubScreen(club);
-        Assert.True(Fresh.Until(() => Object.FindObjectsByType(Il2CppType.Of<AssetBundle>(), FindObjectsSortMode.None)
-            .Any(b => b.name == "hub-arena.bundle")), Fresh.Log);
+        Assert.True(Fresh.Until(() => Fresh.Loaded("hub-arena.bundle")), Fresh.Log);
     }
 
     [Fact]

@@ -8,21 +8,14 @@
 using System.IO;
 using System.Linq;
 using FM.Game;
-using Il2CppInterop.Runtime;
 using UnityEngine;
 using Xunit;
-using Object = UnityEngine.Object;
 
 namespace VelvoNo.Stadiums.Tests;
 
 public class SceneTests
 {
     private const int Studio = 30;
-
-    private static T[] Live<T>() where T : Object =>
-        Object.FindObjectsByType(Il2CppType.Of<T>(), FindObjectsSortMode.None).OfType<T>().ToArray();
-
-    private static bool Loaded(string name) => Live<AssetBundle>().Any(b => b.name == name);
 
     // Where the log stood when the screen last changed: Logged looks at what came after.
     private int mark;
@@ -44,7 +37,7 @@ public class SceneTests
         Assert.True(Logged("'arena' ready"), Fresh.Log);
         Fresh.Run(0.5f);
 
-        var own = Live<Renderer>().Where(r => r.gameObject.layer == Studio).ToDictionary(r => r.name);
+        var own = Fresh.Live<Renderer>().Where(r => r.gameObject.layer == Studio).ToDictionary(r => r.name);
         Assert.Equal(["ground", "pitch", "stands"], own.Keys.Order());
         Assert.All(own.Values, r => Assert.True(r.bounds.center.magnitude > 10000));
 
@@ -60,7 +53,7 @@ public class SceneTests
         Assert.Equal("Sprites/Default", pitch.shader.name);
         Assert.Equal("grass", pitch.mainTexture!.name);
 
-        var camera = Live<Camera>().Single();
+        var camera = Fresh.Live<Camera>().Single();
         Assert.False(camera.enabled);
         Assert.Equal(1 << Studio, camera.cullingMask);
         // Framed on the pitch, not the stands: the far plane is 12 radii of half its 105 m and 15%.
@@ -91,7 +84,7 @@ public class SceneTests
 
         Show(other);
         Assert.Contains("'arena.bundle' let go", Fresh.Log);
-        Assert.False(Loaded("arena.bundle"));
+        Assert.False(Fresh.Loaded("arena.bundle"));
         Show(club);
         Assert.True(Logged("ms (fast copy)"), Fresh.Log);
 
@@ -117,6 +110,6 @@ public class SceneTests
 
         screen.Close();
         Assert.True(Logged("'arena.bundle' let go"), Fresh.Log);
-        Assert.Contains(theirs.assetBundle!, Live<AssetBundle>());
+        Assert.Contains(theirs.assetBundle!, Fresh.Live<AssetBundle>());
     }
 }

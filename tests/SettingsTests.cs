@@ -7,9 +7,7 @@ using System;
 using System.IO;
 using System.Linq;
 using FM.Game;
-using Il2CppInterop.Runtime;
 using UnityEngine;
-using UnityEngine.UIElements;
 using Xunit;
 
 namespace VelvoNo.Stadiums.Tests;
@@ -54,7 +52,7 @@ public class SettingsTests
         Edit(Cfg, "skin = asf\nstadium_3d = off\n");
         Fresh.Run(1.1f);
         Assert.Null(CardTests.Card(screen));
-        Assert.Empty(UnityEngine.Object.FindObjectsByType(Il2CppType.Of<AssetBundle>(), FindObjectsSortMode.None));
+        Assert.Empty(Fresh.Live<AssetBundle>());
         Assert.Contains("'arena.bundle' let go", Fresh.Log);
     }
 
