@@ -87,9 +87,6 @@ namespace Il2CppSystem
 
         public static Action operator +(Action? a, Action? b) =>
             new() { Managed = System.Delegate.Combine(a?.Managed, b?.Managed) };
-
-        public static Action operator -(Action? a, Action? b) =>
-            new() { Managed = System.Delegate.Remove(a?.Managed, b?.Managed) };
     }
 
     public class Action<T> : Delegate
