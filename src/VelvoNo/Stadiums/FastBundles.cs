@@ -62,10 +62,11 @@ internal static class FastBundles
     private static Task? worker;
     private static volatile bool stopping;
     /// <summary>
-    /// The source being copied right now, so a repeat request for it is dropped rather than queued
-    /// a second time.
+    /// The source being copied right now, and whether as a league copy, so a repeat request for it
+    /// is dropped rather than queued a second time.
     /// </summary>
     private static string? working;
+    private static bool workingLeague;
 
     // While set, the worker waits before it starts its next copy. A copy
     // already under way finishes.
@@ -164,8 +165,9 @@ internal static class FastBundles
         {
             // A stadium in the league is a league stadium, whoever asks for it.
             league |= leagueStems.Contains(Path.GetFileNameWithoutExtension(source));
-            // one already being made, or queued: it may be asked for again and again
-            if (string.Equals(working, source, StringComparison.OrdinalIgnoreCase))
+            // One already being made is dropped, unless it is made for the session and this asks
+            // for the league's: that job then moves the fresh session copy over.
+            if (string.Equals(working, source, StringComparison.OrdinalIgnoreCase) && (workingLeague || !league))
                 return;
             // Example: a source queued by SetLeague and then wanted is removed here and put back
             // at the front, still marked as league.
@@ -201,7 +203,7 @@ internal static class FastBundles
                 if (queue.Count == 0) { working = null; return; }
                 job = queue[0];
                 queue.RemoveAt(0);
-                working = job.Source;
+                (working, workingLeague) = job;
             }
             // A cancellation ends the worker without a log entry. Any other failure is logged and
             // the next job is taken.
