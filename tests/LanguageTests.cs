@@ -49,6 +49,7 @@ public class LanguageTests
     [InlineData("Español (Latinoamérica)", "es419")] // the specific row before the broad one
     [InlineData("ESPAÑOL", "es")]
     [InlineData("Nederlands", "nl")] // not "de", which it holds
+    [InlineData("日本語", "ja")] // a short needle in its own script, within the name
     [InlineData("pt-BR", "pt")] // a short needle against the first word
     [InlineData("Suomi", "en")]
     [InlineData(null, "en")]

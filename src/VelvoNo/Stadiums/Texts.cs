@@ -245,10 +245,10 @@ internal static class Texts
     /// Rows are scanned in array order and the first hit wins, so more specific rows must come
     /// before broader ones: es419 sits above es, so "Español (Latinoamérica)", lowercased to
     /// "español (latinoamérica)", matches "latin" and never reaches the "españ" needle of es.
-    /// Needles of three characters or fewer are compared with the first word of the name only,
-    /// while longer ones are searched anywhere in the whole lowercased name. This keeps "de" from
-    /// matching inside "Nederlands", which instead reaches nl through "neder". The en row gives the
-    /// same result as the fallback in Pick.
+    /// Latin needles of three characters or fewer are compared with the first word of the name
+    /// only, while longer ones and those in another script ("日本", "عرب") are searched anywhere in
+    /// the whole lowercased name. This keeps "de" from matching inside "Nederlands", which instead
+    /// reaches nl through "neder". The en row gives the same result as the fallback in Pick.
     /// </summary>
     private static readonly (string Key, string[] Needles)[] Matches =
     {
@@ -340,7 +340,7 @@ internal static class Texts
         // below.
         foreach (var (key, needles) in Matches)
             foreach (string needle in needles)
-                if (needle.Length <= 3 ? primary == needle : fm.Contains(needle))
+                if (needle.Length <= 3 && char.IsAscii(needle[0]) ? primary == needle : fm.Contains(needle))
                     return key;
         // Reached for any name that no row recognises; unlike the blank case above, the caller
         // still logs the raw name next to the "en" result.
