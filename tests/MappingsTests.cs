@@ -63,6 +63,12 @@ public class MappingsTests
             screen = GameHost.ShowClubScreen(club);
             Assert.True(Fresh.Until(() => CardTests.Status(screen) == text), Fresh.Log);
         }
+
+        // A new look builds the card again, with the text still on it.
+        var card = CardTests.Card(screen);
+        File.WriteAllText(Path.Combine(Fresh.ConfigDir, "VelvoNo.Stadiums3D.cfg"), "skin = ctrl26\n");
+        Assert.True(Fresh.Until(() => CardTests.Card(screen) is { } rebuilt && rebuilt != card), Fresh.Log);
+        Assert.Equal("The stadium shows up after one of this club's home matches", CardTests.Status(screen));
     }
 
     [Fact]
@@ -90,5 +96,14 @@ public class MappingsTests
         Assert.Null(StadiumMappings.BundleFor(5003, 1003));
         Assert.Contains("the first line wins: 5000 keeps 'shared.bundle', ignores 'other.bundle'", Fresh.Log);
         Assert.Single(Fresh.Log.Split('\n'), l => l.Contains("stadium 5003 is in team_mappings.txt as 'gone.bundle', but that file is not in"));
+
+        // Taken away, then put back as it was, write time and all: read again.
+        var mappings = Path.Combine(Plugins, "StadiumInjection", "team_mappings.txt");
+        var (lines, written) = (File.ReadAllText(mappings), File.GetLastWriteTimeUtc(mappings));
+        File.Delete(mappings);
+        Assert.Null(StadiumMappings.BundleFor(5000, 1002));
+        File.WriteAllText(mappings, lines);
+        File.SetLastWriteTimeUtc(mappings, written);
+        Assert.Equal(shared, StadiumMappings.BundleFor(5000, 1002));
     }
 }

@@ -138,6 +138,11 @@ namespace VelvoNo.Stadiums
         /// </summary>
         private Rect inHeader;
         private Label status;
+        /// <summary>
+        /// The text last given to SetStatus, kept while there is no card, so that a rebuilt card
+        /// shows it again.
+        /// </summary>
+        private string statusText = "";
         private Label notice;
         /// <summary>
         /// The notice line last applied, so the label is only rewritten when the line changes;
@@ -1195,15 +1200,17 @@ namespace VelvoNo.Stadiums
             notice.style.display = DisplayStyle.None;
             card.hierarchy.Add(notice);
 
+            SetStatus(statusText);
             return card;
         }
 
         /// <summary>
-        /// Does nothing until a card exists. Empty text hides the overlay, and a null progress
-        /// hides the bar track; a progress of 0.35 fills 35%.
+        /// Only remembers the text until a card exists. Empty text hides the overlay, and a null
+        /// progress hides the bar track; a progress of 0.35 fills 35%.
         /// </summary>
         private void SetStatus(string text, float? progress = null)
         {
+            statusText = text;
             if (status == null)
             {
                 return;

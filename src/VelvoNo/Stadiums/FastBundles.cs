@@ -46,7 +46,7 @@ internal static class FastBundles
     private const int FormatVersion = 1;
 
     /// <summary>
-    /// Guards queue, leagueStems and working; Enqueue and the worker both take it.
+    /// Guards queue, leagueStems, worker and working; Enqueue and the worker both take it.
     /// </summary>
     private static readonly object gate = new();
     /// <summary>
@@ -199,8 +199,9 @@ internal static class FastBundles
             (string Source, bool League) job;
             lock (gate)
             {
-                // An empty queue ends the worker, and the next Enqueue starts a new one.
-                if (queue.Count == 0) { working = null; return; }
+                // An empty queue ends the worker, and the next Enqueue starts a new one: worker is
+                // cleared under the lock, since this task is not yet completed when Enqueue looks.
+                if (queue.Count == 0) { working = null; worker = null; return; }
                 job = queue[0];
                 queue.RemoveAt(0);
                 (working, workingLeague) = job;

@@ -316,7 +316,9 @@ internal static class StadiumMappings
 		{
 			if (!File.Exists(MappingsFile))
 			{
-				// Without the file, all three maps are emptied, so only the records can answer.
+				// Without the file, all three maps are emptied, so only the records can answer, and
+				// the file is read again whenever it comes back, whatever its write time.
+				readAt = DateTime.MinValue;
 				byStadium = new();
 				byStadiumAndClub = new();
 				byStadiumAnyLine = new();
