@@ -16,7 +16,7 @@ public class AsfTests
 {
     private static ClubScreen Show(Club club)
     {
-        File.WriteAllText(Path.Combine(Fresh.ConfigDir, "VelvoNo.Stadiums3D.cfg"), "skin = asf\n");
+        File.WriteAllText(SettingsTests.Cfg, "skin = asf\n");
         Fresh.Load();
         return GameHost.ShowClubScreen(club);
     }

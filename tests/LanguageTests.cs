@@ -30,7 +30,7 @@ public class LanguageTests
     public void CardAndScreenWordsFollowTheGamesLanguage()
     {
         if (Fresh.Outside(this)) return;
-        File.WriteAllText(Path.Combine(Fresh.ConfigDir, "VelvoNo.Stadiums3D.cfg"), "skin = asf\n");
+        File.WriteAllText(SettingsTests.Cfg, "skin = asf\n");
         var club = Fresh.Save();
         Speak("Deutsch", "Aktionen", "Aktuelle Liga", "Stadion");
         Fresh.Load();

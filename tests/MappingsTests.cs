@@ -66,7 +66,7 @@ public class MappingsTests
 
         // A new look builds the card again, with the text still on it.
         var card = CardTests.Card(screen);
-        File.WriteAllText(Path.Combine(Fresh.ConfigDir, "VelvoNo.Stadiums3D.cfg"), "skin = ctrl26\n");
+        File.WriteAllText(SettingsTests.Cfg, "skin = ctrl26\n");
         Assert.True(Fresh.Until(() => CardTests.Card(screen) is { } rebuilt && rebuilt != card), Fresh.Log);
         Assert.Equal("The stadium shows up after one of this club's home matches", CardTests.Status(screen));
     }

@@ -14,7 +14,7 @@ namespace VelvoNo.Stadiums.Tests;
 
 public class SettingsTests
 {
-    private static string Cfg => Path.Combine(Fresh.ConfigDir, "VelvoNo.Stadiums3D.cfg");
+    internal static string Cfg => Path.Combine(Fresh.ConfigDir, "VelvoNo.Stadiums3D.cfg");
     private static string OldCfg => Path.Combine(Fresh.ConfigDir, "VelvoNo.Stadiums.cfg");
     private static int edits;
 
