@@ -1,5 +1,5 @@
 /*
- * Job 11, skin asf: the card fills the skin's Stadium photo tile and opens the viewer on a click
+ * Skin asf: the card fills the skin's Stadium photo tile and opens the viewer on a click
  * between the tile's bars only; a club without a stadium keeps the photo, with a red warning
  * beside the Stadium title.
  */

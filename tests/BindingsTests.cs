@@ -1,5 +1,5 @@
 /*
- * Job 7, the stadium from the game's data bindings: a club outside the database gets its main
+ * The stadium from the game's data bindings: a club outside the database gets its main
  * team's stadium and name through them; then which data nodes holding the club are asked first,
  * and the request given up after 10 s without an answer.
  */

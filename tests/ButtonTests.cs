@@ -1,5 +1,5 @@
 /*
- * Job 10, the small-screen button: where the header is too narrow for the card, a "3D" button
+ * The small-screen button: where the header is too narrow for the card, a "3D" button
  * beside the club's id text stands in for it and opens the viewer once the stadium is ready.
  */
 using System.Linq;

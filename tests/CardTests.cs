@@ -1,5 +1,5 @@
 /*
- * Jobs 4 and 9, the club screen and the card: the card finds the header, reads the club (from an
+ * The club screen and the card: the card finds the header, reads the club (from an
  * "(site: id)" text, a team image or the game's data), follows the header and goes with the
  * screen; it shows the loading bar, the turning stadium, the failure message and the update notice.
  */

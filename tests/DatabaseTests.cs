@@ -1,5 +1,5 @@
 /*
- * Job 5, the stadium from the game's database in memory: read in the background, tried again once
+ * The stadium from the game's database in memory: read in the background, tried again once
  * a save is loaded, read again when the database changes, and the player's league handed to the
  * fast copies; then the rules of that league.
  */

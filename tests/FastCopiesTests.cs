@@ -1,5 +1,5 @@
 /*
- * Job 14, fast copies: the wanted stadium's copy in the session folder and the player's league's in
+ * Fast copies: the wanted stadium's copy in the session folder and the player's league's in
  * the league folder, the session's cleared at quit; then the queue's order, stale copies, the
  * session's trimming and a session copy taken over by the league.
  */

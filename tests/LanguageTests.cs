@@ -1,5 +1,5 @@
 /*
- * Job 3, the game's language: the card speaks it, and the header and the skin's Stadium tile are
+ * The game's language: the card speaks it, and the header and the skin's Stadium tile are
  * found by the game's own words from its dictionary, both again after the language changes; then
  * the rules by which a language name picks the panel texts.
  */

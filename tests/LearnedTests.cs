@@ -1,5 +1,5 @@
 /*
- * Job 6, stadiums learned from matches: the match mod's home match is kept in
+ * Stadiums learned from matches: the match mod's home match is kept in
  * learned_stadiums.json beside the add-on and answers for a club the database does not know; then
  * what an earlier run left, events with nothing to learn, and a file that cannot be read.
  */

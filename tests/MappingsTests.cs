@@ -1,5 +1,5 @@
 /*
- * Job 8, which bundle backs a stadium: an FMKitsHub.Stadiums record is opened on the card, and the
+ * Which bundle backs a stadium: an FMKitsHub.Stadiums record is opened on the card, and the
  * card says why when there is none (no stadium mod, no 3D stadium, one after a home match); then
  * the order of the lookup: records, team_mappings.txt lines, the search by file name, the record
  * by home club.

@@ -1,5 +1,5 @@
 /*
- * Job 13, the stadium scene: the bundle is opened from its fast copy when one is ready, else from
+ * The stadium scene: the bundle is opened from its fast copy when one is ready, else from
  * the original (also when the copy does not open), else the copy the match mod already loaded is
  * borrowed; the stadium is built far off-screen with the lightmaps of its _lightmaps.json, an
  * unlit pitch, a frame on the pitch, an added ground and a camera of its own; a change of club

@@ -1,5 +1,5 @@
 /*
- * Job 2, the settings file VelvoNo.Stadiums3D.cfg: written with defaults when absent, followed
+ * The settings file VelvoNo.Stadiums3D.cfg: written with defaults when absent, followed
  * while the game runs (a new skin rebuilds the card, stadium_3d = off takes everything away), then
  * the rules of reading it: comments, unknown values, the last valid line, the earlier file name.
  */

@@ -1,5 +1,5 @@
 /*
- * Job 1, the start: the loader calls Load, and the add-on comes up whether or not the match mod
+ * The start: the loader calls Load, and the add-on comes up whether or not the match mod
  * is there.
  */
 using System.IO;

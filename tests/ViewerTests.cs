@@ -1,5 +1,5 @@
 /*
- * Job 12, the viewer: a click on the card opens it; a drag turns and tilts the stadium (tilt held
+ * The viewer: a click on the card opens it; a drag turns and tilts the stadium (tilt held
  * to 8..75 degrees), the wheel zooms (1..4 times), a double click resets both, and it turns by
  * itself 3 s after the last drag; the × button, Escape or a click outside the card close it.
  * The view is read from the studio camera, which looks at the centre of the stand-in's pitch:
