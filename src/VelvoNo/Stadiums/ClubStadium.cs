@@ -70,7 +70,7 @@ namespace VelvoNo.Stadiums
                 }
                 // The index part of the combined index and type.
                 long? id = NativeStadiums.ClubUidAtIndex(
-                    reference.CombinedIndexAndType & 0x7FFFFF);
+                    reference.CombinedIndexAndType & ClubStadiumId.IndexMask);
                 // loggedGameClub starts at -1, so the first ID read is always logged once.
                 if (id.HasValue && id != loggedGameClub)
                 {
@@ -447,14 +447,14 @@ namespace VelvoNo.Stadiums
 
             // By file name, once each.
             var bundles = new List<string>();
-            foreach (var (id, league) in NativeStadiums.PlayerLeague)
+            foreach (var (uid, stadium) in NativeStadiums.PlayerLeague)
             {
                 // Paths are compared without regard to case, so two clubs that map to the same
                 // file add it once.
-                if (StadiumMappings.BundleFor(league, id) is { } card &&
-                    !bundles.Contains(card, StringComparer.OrdinalIgnoreCase))
+                if (StadiumMappings.BundleFor(stadium, uid) is { } bundle &&
+                    !bundles.Contains(bundle, StringComparer.OrdinalIgnoreCase))
                 {
-                    bundles.Add(card);
+                    bundles.Add(bundle);
                 }
             }
             FastBundles.SetLeague(bundles);
@@ -739,7 +739,7 @@ namespace VelvoNo.Stadiums
             }
             // The least area is 20000: a 200 x 100 picture qualifies, and a 100 x 100 badge does
             // not.
-            return bestArea >= 5000 * 4 /* a picture, not a badge */ ? best : null;
+            return bestArea >= 20000 ? best : null;
         }
 
         /// <summary>
@@ -749,15 +749,15 @@ namespace VelvoNo.Stadiums
         private static string Describe(VisualElement e)
         {
             var r = e.worldBound;
-            StringBuilder sb = new(((Il2CppSystem.Object)e).GetIl2CppType().Name);
+            StringBuilder sb = new(e.GetIl2CppType().Name);
             if (!string.IsNullOrEmpty(e.name))
             {
                 sb.Append(" #").Append(e.name);
             }
-            var class_ = ((Il2CppSystem.Object)e.GetClasses()).TryCast<Il2CppSystem.Collections.Generic.List<string>>();
-            for (int i = 0; class_ != null && i < class_.Count; i++)
+            var classes = e.GetClasses().TryCast<Il2CppSystem.Collections.Generic.List<string>>();
+            for (int i = 0; classes != null && i < classes.Count; i++)
             {
-                sb.Append(" .").Append(class_[i]);
+                sb.Append(" .").Append(classes[i]);
             }
             try
             {
@@ -779,15 +779,15 @@ namespace VelvoNo.Stadiums
             EnsureCardInsideTile(photoElement);
             cardInsideTile = true;
             header = photoElement;
-            var r0 = photoElement.worldBound;
+            var r = photoElement.worldBound;
             // The card fills the tile, so its rectangle starts at the tile's corner and takes the
             // tile's size.
-            inHeader = new Rect(0, 0, r0.width, r0.height); // fills the slot
+            inHeader = new Rect(0, 0, r.width, r.height); // fills the slot
 
             // With no stadium, the card is hidden so the skin's own photo shows through.
             card.style.display = noStadium == null ? DisplayStyle.Flex : DisplayStyle.None;
             ShowAsfWarning(photoElement);
-            var placed = $"ASF stadium card {r0.width:0} x {r0.height:0}" +
+            var placed = $"ASF stadium card {r.width:0} x {r.height:0}" +
                          (noStadium != null ? ", photo kept: " + noStadium : "");
             // Logged only when the size or the state changes, since this runs on every scan.
             if (placed != lastPlacement)
@@ -1418,7 +1418,7 @@ namespace VelvoNo.Stadiums
                 }
                 lines++;
                 StringBuilder sb = new(new string(' ', depth * 2));
-                sb.Append(((Il2CppSystem.Object)e).GetIl2CppType().Name);
+                sb.Append(e.GetIl2CppType().Name);
                 if (!string.IsNullOrEmpty(e.name))
                 {
                     sb.Append(" #").Append(e.name);
@@ -1491,14 +1491,14 @@ namespace VelvoNo.Stadiums
             // covering.
             for (var a = top; a != null && !IsInside(e, a); a = a.hierarchy.parent)
             {
-                var raw = a.resolvedStyle;
+                var style = a.resolvedStyle;
                 var r = a.worldBound;
                 if (float.IsNaN(r.width) || !r.Contains(p))
                 {
                     continue;
                 }
-                var background = raw.backgroundImage;
-                if (raw.backgroundColor.a > 0.3f || background.texture != null ||
+                var background = style.backgroundImage;
+                if (style.backgroundColor.a > 0.3f || background.texture != null ||
                     background.sprite != null || background.renderTexture != null ||
                     background.vectorImage != null)
                 {

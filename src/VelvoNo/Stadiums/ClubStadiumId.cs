@@ -33,8 +33,8 @@ internal static class ClubStadiumId
 
     private const string StadiumNamePath = "MainTeam.Stadium.Name";
 
-    /// <summary>Нижние 23 бита – номер записи стадиона.</summary>
-    private const int IndexMask = 0x7FFFFF;
+    /// <summary>The low 23 bits of CombinedIndexAndType: the record number of a stadium or a club.</summary>
+    internal const int IndexMask = 0x7FFFFF;
 
     /// <summary>
     /// Answers by club id; entries are never removed, so each club is resolved at most once per
@@ -264,7 +264,7 @@ internal static class ClubStadiumId
                     var key = node.Key;
                     var debugName = bindings.GetPathDebug(ref key) ?? node.Name;
                     // The debug path is used only for filtering and ordering below.
-                    found!.Add((node, debugName));
+                    found.Add((node, debugName));
                 }
             }
             catch { /* отдельный узел мертв – остальные читаем */ }
