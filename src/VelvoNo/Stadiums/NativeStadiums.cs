@@ -42,7 +42,7 @@ internal static class NativeStadiums
     private static readonly nint Self = GetCurrentProcess();
 
     private static Dictionary<long, int> stadiumByClub;
-    private static List<(long Uid, int Club)> playerLeague = new();
+    private static List<(long Uid, int Stadium)> playerLeague = new();
     private static Dictionary<long, long> teamOfClub = new();
     private static Task building;
     private static bool failed;
@@ -146,7 +146,7 @@ internal static class NativeStadiums
 
     /// <summary>The human manager's club first, then the other clubs in its league, each
     /// with its home stadium.</summary>
-    public static IReadOnlyList<(long Uid, int Club)> PlayerLeague => playerLeague;
+    public static IReadOnlyList<(long Uid, int Stadium)> PlayerLeague => playerLeague;
 
     private static void Build()
     {
@@ -184,20 +184,20 @@ internal static class NativeStadiums
 
         var table = new Dictionary<long, int>();
         var clubsTeams = new Dictionary<long, long>();
-        var playerTeams = new Dictionary<long, long>();
-        long humanTeam = 0;
+        var competitionOfClub = new Dictionary<long, long>();
+        long humanClub = 0;
         var valid = 0;
         for (long index = 0; index < count; index++)
         {
             if (!ReadPtr(start + index * 8, out var team) || team == 0) continue;
             if (!ReadPtr(team + TeamClub, out var record) || record == 0
                 || !ReadInt(record + RecordUid, out var uid) || uid <= 0) continue;
-            if (humanManager != 0 && humanTeam == 0 && ReadPtr(team + TeamManager, out var manager) && manager == humanManager)
-                humanTeam = uid;
+            if (humanManager != 0 && humanClub == 0 && ReadPtr(team + TeamManager, out var manager) && manager == humanManager)
+                humanClub = uid;
             if (!ReadShort(team + TeamType, out var type) || type != 0) continue; // teams only
             valid++;
             var competition = League(team); // the present season's value, else next season's
-            if (competition != 0) playerTeams[uid] = competition;
+            if (competition != 0) competitionOfClub[uid] = competition;
             if (ReadPtr(team + TeamStadium, out var stadium) && stadium != 0
                 && ReadInt(stadium + RecordUid, out var ground) && ground > 0
                 && table.TryAdd(uid, ground)) // the first team per club wins
@@ -206,12 +206,12 @@ internal static class NativeStadiums
         if (valid < 500 || table.Count < 300) return false;
 
         // The human manager's club first, then the other clubs in its league.
-        List<(long Uid, int Club)> league = new();
-        if (humanTeam != 0 && table.TryGetValue(humanTeam, out var own)) league.Add((humanTeam, own));
-        if (humanTeam != 0 && playerTeams.TryGetValue(humanTeam, out var ownCompetition))
-            foreach (var (team, possible) in playerTeams)
-                if (team != humanTeam && possible == ownCompetition && table.TryGetValue(team, out var other))
-                    league.Add((team, other));
+        List<(long Uid, int Stadium)> league = new();
+        if (humanClub != 0 && table.TryGetValue(humanClub, out var own)) league.Add((humanClub, own));
+        if (humanClub != 0 && competitionOfClub.TryGetValue(humanClub, out var ownCompetition))
+            foreach (var (club, competition) in competitionOfClub)
+                if (club != humanClub && competition == ownCompetition && table.TryGetValue(club, out var other))
+                    league.Add((club, other));
         playerLeague = league;
         clubRootAddress = rootAddress - ClubRootBeforeTeamRoot;
         teamOfClub = clubsTeams;
@@ -259,7 +259,7 @@ internal static class NativeStadiums
     private static bool Read(long address, int size)
     {
         buffer ??= new byte[8];
-        return address > 0x10000 && ReadProcessMemory(Self, (nint)address, buffer, size, out var read) && (int)read == size;
+        return address > 0x10000 && ReadProcessMemory(Self, (nint)address, buffer, size, out var read) && read == size;
     }
     private static bool ReadPtr(long address, out long value)
     {
