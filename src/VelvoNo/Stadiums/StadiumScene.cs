@@ -201,7 +201,7 @@ internal sealed class StadiumScene
     /// </summary>
     private void Build(Il2CppReferenceArray<UnityEngine.Object> prefabs, Il2CppReferenceArray<UnityEngine.Object> textures)
     {
-        GameObject? prefab = null!;
+        GameObject? prefab = null;
         // The first GameObject with no parent is taken as the prefab and child objects from the
         // bundle are skipped; if several roots exist, only the first in the returned order is
         // used.
@@ -452,7 +452,7 @@ internal sealed class StadiumScene
             var b = r.bounds;
             // A renderer counts as near the ground when its bottom lies less than 5 m above
             // groundLevel, or anywhere below it.
-            if (b.min.y <= groundLevel + 5f) under.Add(r.bounds);
+            if (b.min.y <= groundLevel + 5f) under.Add(b);
         }
         int covered = 0;
         const int Points = 12;
@@ -469,7 +469,7 @@ internal sealed class StadiumScene
             }
         }
         // Half the points or more covered: the model has its own ground.
-        if (covered >= 6) return;
+        if (covered >= Points / 2) return;
 
         var shader = Shader.Find("Sprites/Default") ?? Shader.Find("UI/Default") ?? Shader.Find("Unlit/Transparent");
         if (shader == null) { StadiumsPlugin.Logger.LogWarning("[Stadiums] no transparent shader for the ground: left without it"); return; }
@@ -478,25 +478,24 @@ internal sealed class StadiumScene
         // the texture keeps it opaque out to 110 m and fades it out by 220 m.
         float size = radius * 2.2f;
         groundMesh = new Mesh { name = "ActionLink stadium ground" };
-        var mesh = groundMesh;
-        mesh.vertices = new[]
+        groundMesh.vertices = new[]
         {
             new Vector3(-size, 0, -size), new Vector3(size, 0, -size),
             new Vector3(size, 0, size), new Vector3(-size, 0, size),
         };
-        mesh.uv = new[] { new Vector2(0, 0), new Vector2(1, 0), new Vector2(1, 1), new Vector2(0, 1) };
-        mesh.colors = new[] { Color.white, Color.white, Color.white, Color.white };
+        groundMesh.uv = new[] { new Vector2(0, 0), new Vector2(1, 0), new Vector2(1, 1), new Vector2(0, 1) };
+        groundMesh.colors = new[] { Color.white, Color.white, Color.white, Color.white };
         // Both triangles wind clockwise seen from above, which is Unity's front face, so the quad
         // faces up.
-        mesh.triangles = new[] { 0, 2, 1, 0, 3, 2 };
-        mesh.RecalculateBounds();
+        groundMesh.triangles = new[] { 0, 2, 1, 0, 3, 2 };
+        groundMesh.RecalculateBounds();
 
         var go = new GameObject("ground") { layer = Layer };
         go.transform.SetParent(root.transform, false);
         // Below the stadium's own grass rather than flush with it, so that the
         // two do not flicker against each other.
         go.transform.position = new Vector3(centre.x, groundLevel - 0.15f, centre.z);
-        go.AddComponent<MeshFilter>().sharedMesh = mesh;
+        go.AddComponent<MeshFilter>().sharedMesh = groundMesh;
         // The texture is static and shared; only the material and the mesh belong to this load,
         // and Unload destroys them.
         groundMaterial = new Material(shader) { mainTexture = GroundTexture() };
@@ -568,8 +567,8 @@ internal sealed class StadiumScene
         if (!target.IsCreated() && !target.Create()) return false;
 
         float aspect = (float)target.width / target.height;
-        // vFov is half the vertical field in radians, 16 degrees, whose tangent is about 0.287.
-        float vFov = FieldOfView * 0.5f * Mathf.Deg2Rad;
+        // Half the vertical field in radians, 16 degrees, whose tangent is about 0.287.
+        float halfFov = FieldOfView * 0.5f * Mathf.Deg2Rad;
 
         // The distance that fits the stadium's radius into the view: landscape
         // textures get part of their extra width, portrait ones are fitted to
@@ -578,7 +577,7 @@ internal sealed class StadiumScene
         // For a 16:9 target settled is 1.33, so radius 100 at zoom 1 sits 100 / 0.287 / 1.33 ≈ 262
         // m away. Zoom 2 halves that, and zoom is floored at 0.5, so the camera is never more than
         // twice the zoom-1 distance. A 1:2 portrait target uses 0.5 and sits about 697 m away.
-        float d = radius / Mathf.Tan(vFov) / settled / Mathf.Max(0.5f, zoom);
+        float d = radius / Mathf.Tan(halfFov) / settled / Mathf.Max(0.5f, zoom);
 
         // Pitch tilts the backward vector upwards, so a positive pitch puts the camera above the
         // centre looking down; yaw then turns it about the vertical.
