@@ -119,7 +119,7 @@ internal static class FastBundles
     public static void SetLeague(IReadOnlyList<string> sources)
     {
         lock (gate)
-            leagueStems = new HashSet<string>(sources.Select(Path.GetFileNameWithoutExtension)!,
+            leagueStems = new HashSet<string>(sources.Select(Path.GetFileNameWithoutExtension),
                 StringComparer.OrdinalIgnoreCase);
 
         // The league's copies are kept between sessions; one for a stadium that

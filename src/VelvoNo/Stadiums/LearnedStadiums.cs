@@ -51,7 +51,7 @@ internal static class LearnedStadiums
             // A club already mapped to the same stadium causes no write, so the file changes only
             // when something new is learned.
             if (byClub!.TryGetValue(info.HomeTeamID, out var known) && known == info.StadiumID) return;
-            byClub[(long)info.HomeTeamID] = info.StadiumID;
+            byClub[info.HomeTeamID] = info.StadiumID;
             // The whole map is rewritten each time. A failed write is logged by the catch, while
             // the map in memory keeps the new entry.
             File.WriteAllText(FilePath, JsonSerializer.Serialize(byClub, new JsonSerializerOptions { WriteIndented = true }));

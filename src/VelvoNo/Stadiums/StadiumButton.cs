@@ -78,7 +78,7 @@ internal sealed class StadiumButton
         button.style.borderBottomLeftRadius = 4;
         button.style.borderBottomRightRadius = 4;
         button.tooltip = "3D";
-        button.Add(CreateIcon(Mathf.Min(IconSize, IconSize)));
+        button.Add(CreateIcon(IconSize));
         group.Add(button);
         return group;
     }
@@ -165,9 +165,9 @@ internal sealed class StadiumButton
         }
         // Walks up from e through the hierarchy parents; the Pointer comparison checks the native
         // objects the Il2Cpp wrappers point to, not the wrapper references.
-        for (VisualElement i = e; i != null; i = i.hierarchy.parent)
+        for (VisualElement a = e; a != null; a = a.hierarchy.parent)
         {
-            if (i.Pointer == group.Pointer)
+            if (a.Pointer == group.Pointer)
             {
                 return true;
             }

@@ -9,7 +9,6 @@
  */
 using System.Collections.Generic;
 using SI.Translation;
-using StadiumsPlugin = VelvoNo.Stadiums.StadiumsPlugin;
 
 namespace VelvoNo.Stadiums;
 
@@ -329,18 +328,18 @@ internal static class Texts
         // The check above has already returned for null, so the ! only silences the nullable
         // warning. Lowercasing with the invariant culture keeps the result the same whatever
         // culture the machine uses.
-        string fm = language!.Trim().ToLowerInvariant();
+        string lowered = language!.Trim().ToLowerInvariant();
         // Takes the part before the first hyphen, underscore or space, for example "pt-BR" ->
         // "pt", "zh_CN" -> "zh" and "norsk bokmål" -> "norsk". Split on a string with no separator
         // returns the whole string, so element 0 always exists.
-        string primary = fm.Split(new[] { '-', '_', ' ' })[0];
+        string primary = lowered.Split(new[] { '-', '_', ' ' })[0];
         // Each row is tried in full before the next, so a row's long needle beats a later row's
         // short one. For a trace of "Suomi": the first word is "suomi", no short needle equals it
         // and no long needle occurs in it, so both loops finish and the method falls through
         // below.
         foreach (var (key, needles) in Matches)
             foreach (string needle in needles)
-                if (needle.Length <= 3 && char.IsAscii(needle[0]) ? primary == needle : fm.Contains(needle))
+                if (needle.Length <= 3 && char.IsAscii(needle[0]) ? primary == needle : lowered.Contains(needle))
                     return key;
         // Reached for any name that no row recognises; unlike the blank case above, the caller
         // still logs the raw name next to the "en" result.
