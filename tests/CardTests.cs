@@ -19,6 +19,16 @@ public class CardTests
     internal static VisualElement? Card(ClubScreen screen) =>
         Fresh.All(screen.Document.rootVisualElement).FirstOrDefault(e => e.name == "actionlink-stadium-card");
 
+    // The usual start: a save whose player's club has its stadium's bundle, the add-on loaded and
+    // the club's screen shown.
+    internal static (Club Club, ClubScreen Screen) ShowClubWithBundle()
+    {
+        var club = Fresh.Save();
+        Fresh.Bundle(club.StadiumUid);
+        Fresh.Load();
+        return (club, GameHost.ShowClubScreen(club));
+    }
+
     // The status line in the middle of the card.
     internal static string? Status(ClubScreen screen) =>
         Card(screen) is { } card ? Fresh.All(card).OfType<Label>().First().text : null;
@@ -27,10 +37,7 @@ public class CardTests
     public void CardBesideTheHeaderDrawsTheClubsStadium()
     {
         if (Fresh.Outside(this)) return;
-        var club = Fresh.Save();
-        Fresh.Bundle(club.StadiumUid);
-        Fresh.Load();
-        var screen = GameHost.ShowClubScreen(club);
+        var (club, screen) = ShowClubWithBundle();
 
         Assert.True(Fresh.Until(() => Status(screen) == ""), Fresh.Log);
         Assert.Contains($"club {club.Uid}: stadium {club.StadiumUid} (database) -> arena.bundle", Fresh.Log);
@@ -45,10 +52,7 @@ public class CardTests
     public void LoadingBarFillsWhileTheBundleOpens()
     {
         if (Fresh.Outside(this)) return;
-        var club = Fresh.Save();
-        Fresh.Bundle(club.StadiumUid);
-        Fresh.Load();
-        var screen = GameHost.ShowClubScreen(club);
+        var screen = ShowClubWithBundle().Screen;
 
         // The bar is the card's last element sized in percent: its width is the progress.
         var filled = new List<float>();
@@ -82,10 +86,7 @@ public class CardTests
         var dll = Path.Combine(Fresh.PluginDir, "VelvoNo.Stadiums3D.dll");
         using var feed = new UpdaterTests.Feed("1.2.0", [.. File.ReadAllBytes(dll), .. "new build"u8]);
         UpdaterTests.UseFeed($"feed = {feed.Address}");
-        var club = Fresh.Save();
-        Fresh.Bundle(club.StadiumUid);
-        Fresh.Load();
-        var screen = GameHost.ShowClubScreen(club);
+        var screen = ShowClubWithBundle().Screen;
 
         const string line = "Update 1.2.0 installed: restart the game to use it";
         Assert.True(Fresh.Until(() => Card(screen) is { } card && Fresh.All(card).OfType<Label>()
@@ -116,10 +117,7 @@ public class CardTests
     public void CardFollowsTheHeaderAndGoesWithTheScreen()
     {
         if (Fresh.Outside(this)) return;
-        var club = Fresh.Save();
-        Fresh.Bundle(club.StadiumUid);
-        Fresh.Load();
-        var screen = GameHost.ShowClubScreen(club);
+        var screen = ShowClubWithBundle().Screen;
         Assert.True(Fresh.Until(() => Status(screen) == ""), Fresh.Log);
         var card = Card(screen)!;
         var before = card.worldBound;

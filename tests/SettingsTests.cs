@@ -33,10 +33,7 @@ public class SettingsTests
     public void DefaultsAreWrittenAndAChangeIsFollowedWhileRunning()
     {
         if (Fresh.Outside(this)) return;
-        var club = Fresh.Save();
-        Fresh.Bundle(club.StadiumUid);
-        Fresh.Load();
-        var screen = GameHost.ShowClubScreen(club);
+        var screen = CardTests.ShowClubWithBundle().Screen;
         Assert.True(Fresh.Until(() => CardTests.Status(screen) == ""), Fresh.Log);
         Assert.Same(screen.Document.rootVisualElement, CardTests.Card(screen)!.hierarchy.parent);
         var text = File.ReadAllText(Cfg);

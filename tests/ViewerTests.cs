@@ -28,10 +28,7 @@ public class ViewerTests
     // Opens the viewer with a click on the card, once the card shows the stadium.
     private static ClubScreen Open()
     {
-        var club = Fresh.Save();
-        Fresh.Bundle(club.StadiumUid);
-        Fresh.Load();
-        var screen = GameHost.ShowClubScreen(club);
+        var screen = CardTests.ShowClubWithBundle().Screen;
         Assert.True(Fresh.Until(() => CardTests.Status(screen) == ""), Fresh.Log);
         Reopen(screen);
         return screen;
